@@ -1,0 +1,22 @@
+/*
+ * Exposes the executing assembly's version as a string, computed once when the class is first
+ * used.
+ */
+using System;
+using System.Drawing.Printing;
+using System.IO.Compression;
+using System.Management;
+using System.Net.NetworkInformation;
+using System.Reflection;
+using System.Security.Principal;
+using System.ServiceProcess;
+using System.Windows.Forms;
+
+namespace BraroTo
+{
+    static class AppInfo
+    {
+        static string Ver() { Version v = Assembly.GetExecutingAssembly().GetName().Version; return v.Major + "." + v.Minor + "." + v.Build; }
+        public static readonly string Version = Ver();
+    }
+}
