@@ -149,7 +149,7 @@ namespace BraroTo
                     // Offsets come from slots 0 to sectors-2, since NextDouble is below 1, so each
                     // 4 KiB read starts on a 4 KiB boundary and ends inside the written data.
                     long sectors = written / Small;
-                    long ops = 0; sw.Restart();
+                    long ops = 0; sw.Restart(); last = 0; lastB = 0;
                     // One request at a time: each read waits for the previous one, so Iops
                     // reflects single-request latency rather than a deep queue.
                     while (sw.Elapsed.TotalSeconds < 1.5 && !b.Cancelled)

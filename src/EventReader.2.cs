@@ -19,7 +19,7 @@ namespace BraroTo
     /// Analyze reads only its arguments and the static tables here, not the clock, so a fixed
     /// reference time can be passed in.
     /// </summary>
-    internal static class EventReader
+    internal static partial class EventReader
     {
         /// <summary>
         /// Analyze uses this span for all in-window counts and findings: an event counts when it is

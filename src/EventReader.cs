@@ -66,6 +66,7 @@ namespace BraroTo
         public static EventData Read()
         {
             var raw = new List<RawEvent>();
+            described.Clear();
             bool sOk = false, aOk = false, sTrunc = false, aTrunc = false;
             string err = "";
             // The XPath timediff works in milliseconds; 30 days is 2,592,000,000 ms, above
@@ -114,8 +115,8 @@ namespace BraroTo
         }
 
         /// <summary>
-        /// Static, so entries persist across calls: each log, provider and ID combination gets a
-        /// description at most once per process, and because Add runs before the level test, a
+        /// Cleared at the start of each Read: each log, provider and ID combination gets a
+        /// description at most once per scan, and because Add runs before the level test, a
         /// first sighting at warning level uses up the key.
         /// </summary>
         static readonly HashSet<string> described = new HashSet<string>();

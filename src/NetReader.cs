@@ -182,13 +182,13 @@ namespace BraroTo
             return Regex.IsMatch(name, "Virtual|VPN|TAP-|Hyper-V|VMware|VirtualBox|Loopback|Miniport|Kernel Debug|Bluetooth Device",
                        RegexOptions.IgnoreCase);
         }
-        private static object Prop(ManagementObject mo, string name)
+        private static object Prop(ManagementBaseObject mo, string name)
         {
             // Returns null when the read throws, so a missing property does not abort the adapter
             // being built.
             try { return mo[name]; } catch { return null; }
         }
-        private static bool Bool(ManagementObject mo, string name)
+        private static bool Bool(ManagementBaseObject mo, string name)
         {
             object v = Prop(mo, name);
             return v is bool && (bool)v;
