@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("BraroTo")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+9664881ec5370f4f27adb191c011f327a94b7b53")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+fa13327a0ff72a81bc94b8873e388a9a321b41bf")]
 [assembly: System.Reflection.AssemblyProductAttribute("BraroTo")]
 [assembly: System.Reflection.AssemblyTitleAttribute("BraroTo")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0")]
