@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("Stubs.Windows")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+fa13327a0ff72a81bc94b8873e388a9a321b41bf")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+f94e35158764fa46d0434447f3d5390b19a513aa")]
 [assembly: System.Reflection.AssemblyProductAttribute("Stubs.Windows")]
 [assembly: System.Reflection.AssemblyTitleAttribute("Stubs.Windows")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]

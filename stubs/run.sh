@@ -1,0 +1,18 @@
+#!/bin/sh
+# Starts the program on this machine (not Windows): builds it, seeds the sample machine's
+# registry, starts the stand-in servers (stubs/servers.py, two rendezvous stand-ins: private on
+# 127.0.0.1 with key "samplekey", public on 127.0.0.2) and runs the program under Mono, with
+# netsh/cscript stand-ins on PATH. Under Xvfb when there is no display.
+set -e
+ROOT="$(cd "$(dirname "$0")/.." && pwd)"
+OUT="$ROOT/bin/Debug/net48"
+dotnet build "$ROOT/BraroTo.csproj" -nologo -v:q >/dev/null
+export BRAROTO_MACHINE="$ROOT/stubs/machine" PATH="$ROOT/stubs/bin:$PATH"
+mono "$OUT/Stubs.Windows.exe" seed
+python3 "$ROOT/stubs/servers.py" & PIDS="$!"
+RD="$ROOT/stubs/RustDesk/bin/Debug/net48/rustdesk.exe"
+mono "$RD" --rendezvous 127.0.0.1 samplekey & PIDS="$PIDS $!"
+mono "$RD" --rendezvous 127.0.0.2 & PIDS="$PIDS $!"
+trap 'kill $PIDS 2>/dev/null' EXIT
+EXE="${1:-$OUT/BraroTo.exe}"
+if [ -z "$DISPLAY" ]; then xvfb-run -a -s "-screen 0 1280x900x24" mono "$EXE"; else mono "$EXE"; fi
