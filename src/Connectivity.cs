@@ -65,7 +65,7 @@ namespace BraroTo
 
             // Internet counts as working if a TCP connect reaches either of two public endpoints;
             // the second is tried only if the first fails.
-            d.Internet = TcpOpen("www.msftconnecttest.com", 80, TimeDns) || TcpOpen("1.1.1.1", 443, TimeDns);
+            d.Internet = TcpOpen(Settings.Host("www.msftconnecttest.com"), 80, TimeDns) || TcpOpen(Settings.Host("1.1.1.1"), 443, TimeDns);
             d.Lines.Add("אינטרנט: " + (d.Internet ? "תקין" : "אין חיבור"));
 
             IPAddress ip = Resolve(host);

@@ -214,7 +214,7 @@ namespace BraroTo
             {
                 // Asks a public IP-information service which network the public address belongs
                 // to; connect and read each time out after seven seconds.
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create("https://ipinfo.io/json");
+                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(Settings.Url("https://ipinfo.io/json"));
                 req.Timeout = 7000;
                 req.ReadWriteTimeout = 7000;
                 req.UserAgent = "TORRAVIO-Support";
@@ -309,7 +309,7 @@ namespace BraroTo
             {
                 using (TcpClient tcp = new TcpClient())
                 {
-                    IAsyncResult c = tcp.BeginConnect(host, 443, null, null);
+                    IAsyncResult c = tcp.BeginConnect(Settings.Host(host), 443, null, null);
                     // A connect that does not finish within six seconds returns false.
                     if (!c.AsyncWaitHandle.WaitOne(6000)) { return false; }
                     tcp.EndConnect(c);

@@ -13,6 +13,7 @@ python3 "$ROOT/stubs/servers.py" & PIDS="$!"
 RD="$ROOT/stubs/RustDesk/bin/Debug/net48/rustdesk.exe"
 mono "$RD" --rendezvous 127.0.0.1 samplekey & PIDS="$PIDS $!"
 mono "$RD" --rendezvous 127.0.0.2 & PIDS="$PIDS $!"
-trap 'kill $PIDS 2>/dev/null' EXIT
+# Mono names every managed process after the runtime, so the program cannot find its client stand-ins by name to stop them; they are ended here.
+trap 'kill $PIDS 2>/dev/null; pkill -f "TORRAVIO-Support/.*--server"' EXIT
 EXE="${1:-$OUT/BraroTo.exe}"
 if [ -z "$DISPLAY" ]; then xvfb-run -a -s "-screen 0 1280x900x24" mono "$EXE"; else mono "$EXE"; fi

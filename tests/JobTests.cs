@@ -38,7 +38,7 @@ namespace BraroTo.Tests
             Assert.Equal("ATA", hdd.Source);
             Assert.Equal(8, hdd.Reallocated);
             Assert.Equal(Level.Warn, hdd.Level);
-            Assert.Equal("i5-1135G7", s.Cpu.Name);
+            Assert.Equal("Intel Core i5-1135G7", s.Cpu.Name);
             Assert.Equal(16384, s.Mem.TotalMB);
             Assert.Equal(8192, s.Mem.SolderedMB);
             Assert.Equal(2, s.Gpus.Count);
@@ -52,8 +52,8 @@ namespace BraroTo.Tests
             Assert.Equal("Sample Antivirus Plus", SecurityReader.Main(s.Security).Name);
             Assert.Equal(Tone.Off, s.Warranty.Tone);
             var wifi = s.Nets.First(n => n.Kind == "Wi-Fi");
-            Assert.Equal("Wi-Fi 6 (802.11ax)", wifi.Standard);
-            Assert.Equal("NetFree", s.Filter.Provider);
+            Assert.Equal("Wi-Fi 6", wifi.Standard);
+            Assert.Equal("נטפרי (NetFree)", s.Filter.Provider);
             Assert.Equal("Sample Net Ltd", s.Filter.Isp);
         }
 
@@ -62,7 +62,7 @@ namespace BraroTo.Tests
         {
             string r = Present.TextReport(s);
             foreach (string part in new[] { "LENOVO ThinkPad T14 Gen 2i", "Windows: מאוקטב", "Samsung SSD 970 EVO Plus 500GB", "i5-1135G7", "זיכרון: 16 GB DDR4",
-                "NVIDIA GeForce MX450", "לוח אם: LENOVO 20W0004QIV", "0xD1", "Sample Antivirus Plus", "סינון אינטרנט: NetFree", "Synaptics UWP WBDI" })
+                "NVIDIA GeForce MX450", "לוח אם: LENOVO 20W0004QIV", "0xD1", "Sample Antivirus Plus", "סינון אינטרנט: נטפרי (NetFree)", "Synaptics UWP WBDI" })
                 Assert.Contains(part, r);
         }
 

@@ -11,11 +11,12 @@ python3 "$ROOT/stubs/servers.py" >/dev/null & PIDS="$!"
 RD="$ROOT/stubs/RustDesk/bin/Debug/net48/rustdesk.exe"
 mono "$RD" --rendezvous 127.0.0.1 >/dev/null & PIDS="$PIDS $!"
 mono "$RD" --rendezvous 127.0.0.2 >/dev/null & PIDS="$PIDS $!"
-trap 'kill $PIDS 2>/dev/null' EXIT
+# Mono names every managed process after the runtime, so the program cannot find its client stand-ins by name to stop them; they are ended here.
+trap 'kill $PIDS 2>/dev/null; pkill -f "TORRAVIO-Support/.*--server"' EXIT
 sleep 2
 RUNNER="$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472" -name xunit.console.exe)"
 set +e
-mono "$RUNNER" "$OUT/BraroTo.Tests.dll" -parallel none -xml "$OUT/results.xml"
+mono "$RUNNER" "$OUT/BraroTo.Tests.dll" -noshadow -parallel none -xml "$OUT/results.xml"
 RC=$?
 python3 - "$OUT/results.xml" <<'PY'
 import sys, xml.etree.ElementTree as ET
