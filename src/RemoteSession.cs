@@ -56,11 +56,11 @@ namespace BraroTo
 
         private static string Find()
         {
-            string[] candidates = { Settings.Get("AnyDeskPath", ""),
+            string[] candidates = { Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Settings.Get("AnyDeskPath", "")),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "AnyDesk\\AnyDesk.exe"),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "AnyDesk\\AnyDesk.exe") };
             foreach (string c in candidates)
-                if (c.Length > 0 && File.Exists(c)) return c;
+                if (File.Exists(c)) return c;
             return "";
         }
     }

@@ -177,6 +177,9 @@ namespace BraroTo.Tests
                 until = DateTime.Now.AddSeconds(20);
                 while (!RemoteSupport.Registered(session) && DateTime.Now < until) Thread.Sleep(500);
                 Assert.True(RemoteSupport.Registered(session));
+                Assert.Equal("anydesk", RemoteSupport.Advance(session, l => { }));
+                Assert.True(session.AnyDesk);
+                Assert.StartsWith("התמיכה מרחוק של RustDesk חסומה", session.Note);
             }
             finally { RemoteSupport.Stop(); }
             Assert.False(RemoteSupport.Running());

@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("Stubs.Windows")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+b816c9d1a466e51739fc9e669d0c805bb26307b1")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+30d911fb2a653f40aa55a37f75fa97871339fdc4")]
 [assembly: System.Reflection.AssemblyProductAttribute("Stubs.Windows")]
 [assembly: System.Reflection.AssemblyTitleAttribute("Stubs.Windows")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
