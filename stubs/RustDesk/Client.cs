@@ -5,7 +5,7 @@
  * (or the public server, RUSTDESK_PUBLIC_SERVER, default 127.0.0.2 on this machine), registers
  * the id there over UDP or TCP port 21116 and writes the log lines of the real client:
  * "Generated id", "start rendezvous mediator", "request_pk received from", "rendezvous mediator
- * error". "--rendezvous ADDRESS [KEY]" runs the rendezvous server stand-in (Rendezvous.cs).
+ * error"; it ends when its config is replaced or removed. "--rendezvous ADDRESS [KEY]" runs the rendezvous server stand-in (Rendezvous.cs).
  */
 using System;
 using System.IO;
@@ -62,16 +62,18 @@ namespace Stubs
             if (App.StartsWith("AnyDesk", StringComparison.OrdinalIgnoreCase)) { Thread.Sleep(Timeout.Infinite); return; }
             // The plain password is replaced by a stored form, as the real client does once it has read it.
             string cfg = File.Exists(Cfg1) ? File.ReadAllText(Cfg1) : "";
-            string plain = Option(cfg, "password");
+            string plain = Option(cfg, "password"), written = "";
             if (plain.Length > 0)
-                File.WriteAllText(Cfg1, "password = '00" + Convert.ToBase64String(Encoding.UTF8.GetBytes(plain)) + "'\nid = '" + id + "'\n");
+                File.WriteAllText(Cfg1, written = "password = '00" + Convert.ToBase64String(Encoding.UTF8.GetBytes(plain)) + "'\nid = '" + id + "'\n");
             string opts = File.Exists(Cfg2) ? File.ReadAllText(Cfg2) : "";
             string host = Option(opts, "custom-rendezvous-server"), key = Option(opts, "key");
             if (host.Length == 0) host = Environment.GetEnvironmentVariable("RUSTDESK_PUBLIC_SERVER") ?? "127.0.0.2";
             bool tcp = Option(opts, "disable-udp") == "Y";
             Log("start rendezvous mediator of " + host + (tcp ? " (tcp)" : ""));
             bool confirmed = false;
-            while (true)
+            // Mono names every managed process after the runtime, so the program can't find this
+            // one by name to stop it; the stand-in ends itself once its config was replaced or removed.
+            while (written.Length == 0 || (File.Exists(Cfg1) && File.ReadAllText(Cfg1).StartsWith(written)))
             {
                 string reply;
                 try { reply = tcp ? ByTcp(host, "REG " + id + " " + key) : ByUdp(host, "REG " + id + " " + key); }

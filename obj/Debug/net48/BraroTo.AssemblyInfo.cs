@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("BraroTo")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+30d911fb2a653f40aa55a37f75fa97871339fdc4")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+785f3823810b34e997918a37d6cb9469f1d5cca2")]
 [assembly: System.Reflection.AssemblyProductAttribute("BraroTo")]
 [assembly: System.Reflection.AssemblyTitleAttribute("BraroTo")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0")]
