@@ -3,12 +3,15 @@
  * the speed and load tests and the connectivity doctor run off the UI thread and report progress
  * in the status line; each finished result is written into the view, with every verdict coloured
  * by its level. Remote support runs a watchdog timer that steps the session through its stages
- * until it registers.
+ * until it registers, and redraws its view only while that view is on screen. Ctrl+Shift+D writes
+ * a diagnostics file to the desktop.
  */
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -19,13 +22,17 @@ namespace BraroTo
         readonly RichTextBox view = new RichTextBox();
         readonly Label status = new Label();
         readonly ComboBox disks = new ComboBox();
-        readonly CheckBox allDevices = new CheckBox(), fullEvents = new CheckBox();
+        readonly CheckBox allDevices = new CheckBox(), fullEvents = new CheckBox(), publicServer = new CheckBox();
         readonly System.Windows.Forms.Timer watchdog = new System.Windows.Forms.Timer { Interval = 2000 };
         readonly List<string> remoteLog = new List<string>();
         Snapshot snap = new Snapshot { Time = DateTime.Now };
         RemoteSession session;
+        /// <summary>The last connection diagnosis, for the diagnostics file.</summary>
+        ConnDiag diag;
         volatile bool busy;
         bool checking;
+        /// <summary>True while the remote-support view is the one on screen; the watchdog redraws only that.</summary>
+        bool remoteShown;
         /// <summary>Seconds a stage may stay unregistered before the watchdog moves on.</summary>
         const double StageTimeout = 25;
 
@@ -49,7 +56,10 @@ namespace BraroTo
             Button("בדיקת עומס", bar, LoadTestRun);
             Button("אבחון חיבור", bar, Doctor);
             Button("תמיכה מרחוק", bar, RemoteStart);
+            publicServer.Text = "שרת ציבורי"; publicServer.AutoSize = true;
+            bar.Controls.Add(publicServer);
             Button("עצור תמיכה", bar, RemoteStop);
+            Button("התקנת RustDesk", bar, () => Status(InstallClient()));
             Button("בניית EXE", bar, BuildExe);
             Button("התקנים", bar, () => ShowDevices(snap));
             allDevices.Text = "כל ההתקנים"; allDevices.AutoSize = true; allDevices.CheckedChanged += (o, e) => ShowDevices(snap);
@@ -64,6 +74,8 @@ namespace BraroTo
             Controls.Add(view); Controls.Add(status); Controls.Add(bar);
 
             watchdog.Tick += (o, e) => Watch();
+            KeyPreview = true;
+            KeyDown += (o, e) => { if (e.Control && e.Shift && e.KeyCode == Keys.D) Diagnostics(); };
             Shown += (o, e) => Scan();
             FormClosing += (o, e) => { if (session != null) RemoteSupport.Stop(); };
         }
@@ -154,6 +166,7 @@ namespace BraroTo
             ConnDiag d = null;
             Job("אבחון חיבור", () => d = ConnDoctor.Run(RemoteSupport.Config.Host, session), () =>
             {
+                diag = d;
                 Clear();
                 Header("אבחון חיבור", d.Short, d.Level);
                 Write(d.Text(), Theme.Text);
@@ -168,10 +181,11 @@ namespace BraroTo
         {
             if (session != null && session.Active) { ShowRemote(); return; }
             RemoteSession s = null;
+            bool preferPublic = publicServer.Checked;
             Job("תמיכה מרחוק", () =>
             {
                 string exe = RemoteSupport.InstalledServiceExe();
-                s = exe.Length > 0 ? RemoteSupport.StartInstalled(exe, Log) : RemoteSupport.Start(Log);
+                s = exe.Length > 0 ? RemoteSupport.StartInstalled(exe, Log) : RemoteSupport.Start(Log, preferPublic);
             }, () => { session = s; watchdog.Start(); ShowRemote(); });
         }
 
@@ -210,7 +224,7 @@ namespace BraroTo
                     }
                 }
                 catch (Exception ex) { Log("watchdog: " + ex.Message); }
-                Ui(() => { checking = false; if (session == s) ShowRemote(); });
+                Ui(() => { checking = false; if (session == s && remoteShown) ShowRemote(); });
             }) { IsBackground = true }.Start();
         }
 
@@ -218,6 +232,7 @@ namespace BraroTo
         {
             var s = session;
             Clear();
+            remoteShown = true;
             if (s == null) { Header("תמיכה מרחוק", "לא פעילה", Level.Unknown); return; }
             Level lv = !s.Active ? Level.Unknown : s.Registered || s.AnyDesk ? Level.Good : Level.Warn;
             Header("תמיכה מרחוק", !s.Active ? "הופסקה" : s.Registered ? "מוכן לחיבור" : s.AnyDesk ? "AnyDesk" : "מתחבר לשרת", lv);
@@ -229,6 +244,59 @@ namespace BraroTo
             if (s.Note.Length > 0) Write(s.Note + "\n", Theme.Warn);
             Write("\n", Theme.Text);
             lock (remoteLog) foreach (string l in remoteLog.Skip(Math.Max(0, remoteLog.Count - 30))) Write(l + "\n", Theme.Muted);
+        }
+
+        /// <summary>
+        /// Starts the client's own installer, unless RustDesk already runs from another path.
+        /// Returns the message to show.
+        /// </summary>
+        internal static string InstallClient()
+        {
+            if (RemoteSupport.InstalledElsewhere()) return "RustDesk כבר פועל במחשב הזה מנתיב אחר.";
+            try
+            {
+                string exe = RemoteSupport.ExtractForInstall();
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe, "--install") { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) });
+                return "התקנת RustDesk הופעלה: " + exe;
+            }
+            catch (Exception ex) { return "התקנת RustDesk נכשלה: " + ex.Message; }
+        }
+
+        void Diagnostics()
+        {
+            try { Status("קובץ האבחון נשמר: " + SaveDiagnostics(snap, diag, session, remoteLog)); }
+            catch (Exception ex) { Status("שמירת קובץ האבחון נכשלה: " + ex.Message); }
+        }
+
+        /// <summary>
+        /// Writes the diagnostics file (Ctrl+Shift+D) on the desktop, named with the date and time:
+        /// the scan report and its log, the last connection diagnosis, the remote-support session
+        /// with its log, and RustDesk's processes and log tail. Returns the file's path.
+        /// </summary>
+        internal static string SaveDiagnostics(Snapshot snap, ConnDiag diag, RemoteSession s, List<string> log)
+        {
+            var sb = new StringBuilder();
+            sb.AppendLine(Present.TextReport(snap));
+            sb.AppendLine("=== Scan log ===").AppendLine(LicenseReader.Diag.ToString());
+            if (diag != null) sb.AppendLine("=== Connection diagnosis ===").AppendLine(diag.Text());
+            sb.AppendLine("=== Remote support ===");
+            if (s != null)
+            {
+                sb.AppendLine("stage=" + s.Stage + " id=" + s.Id + " server=" + s.Server + " note=" + s.Note);
+                sb.AppendLine("active=" + s.Active + " registered=" + s.Registered + " private=" + s.Private + " installed=" + s.Installed + " anydesk=" + s.AnyDesk +
+                    " headless=" + s.Headless + " failedover=" + s.FailedOver + " torravioreachable=" + s.TorravioReachable + " passwordaccepted=" + s.PasswordAccepted + " idslow=" + s.IdSlow);
+                DateTime? mediator = RemoteSupport.MediatorStart(s);
+                sb.AppendLine("rendezvous mediator started: " + (mediator.HasValue ? mediator.Value.ToString("HH:mm:ss") : "no"));
+            }
+            lock (log) foreach (string l in log) sb.AppendLine(l);
+            sb.AppendLine("RustDesk processes:" + RemoteSupport.Processes());
+            sb.AppendLine("RustDesk installed elsewhere: " + RemoteSupport.InstalledElsewhere());
+            sb.Append(RemoteSupport.LogTail());
+            string dir = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+            Directory.CreateDirectory(dir);
+            string path = Path.Combine(dir, "TORRAVIO-diagnostics-" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".txt");
+            File.WriteAllText(path, sb.ToString(), Encoding.UTF8);
+            return path;
         }
 
         void BuildExe()
@@ -365,7 +433,7 @@ namespace BraroTo
             Section(stats, notes);
         }
 
-        void Clear() { view.Clear(); }
+        void Clear() { view.Clear(); remoteShown = false; }
 
         void Write(string text, Color c)
         {

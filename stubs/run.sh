@@ -16,4 +16,6 @@ mono "$RD" --rendezvous 127.0.0.2 & PIDS="$PIDS $!"
 # Mono names every managed process after the runtime, so the program cannot find its client stand-ins by name to stop them; they are ended here.
 trap 'kill $PIDS 2>/dev/null; pkill -f "TORRAVIO-Support/.*--server"' EXIT
 EXE="${1:-$OUT/BraroTo.exe}"
+# Mono reads <exe>.config: a configured copy under another name gets the same app config.
+[ "$EXE.config" -ef "$OUT/BraroTo.exe.config" ] || cp "$OUT/BraroTo.exe.config" "$EXE.config"
 if [ -z "$DISPLAY" ]; then xvfb-run -a -s "-screen 0 1280x900x24" mono "$EXE"; else mono "$EXE"; fi

@@ -163,10 +163,11 @@ namespace BraroTo.Tests
         public void RemoteSupportRegistersWithTheServerAndStops()
         {
             var log = new List<string>();
-            var session = RemoteSupport.Start(l => { lock (log) log.Add(l); });
+            var session = RemoteSupport.Start(l => { lock (log) log.Add(l); }, true);
             try
             {
                 Assert.Equal("public", session.Stage);
+                Assert.Equal("נבחר השרת הרגיל (הציבורי) של RustDesk.", session.Note);
                 Assert.True(session.PasswordAccepted);
                 Assert.Matches("^\\d{9}$", session.Id);
                 var until = DateTime.Now.AddSeconds(20);
@@ -183,6 +184,33 @@ namespace BraroTo.Tests
             }
             finally { RemoteSupport.Stop(); }
             Assert.False(RemoteSupport.Running());
+        }
+
+        [Fact]
+        public void InstallStartsTheClientsOwnInstaller()
+        {
+            try
+            {
+                Assert.StartsWith("התקנת RustDesk הופעלה: ", MainForm.InstallClient());
+                Assert.True(File.Exists(RemoteSupport.ExtractForInstall()));
+            }
+            finally { RemoteSupport.Stop(); }
+        }
+
+        [Fact]
+        public void DiagnosticsFileHoldsWhatThereIs()
+        {
+            string bare = MainForm.SaveDiagnostics(s, null, null, new List<string>()), bareText = File.ReadAllText(bare);
+            File.Delete(bare);
+            Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Path.GetDirectoryName(bare));
+            Assert.Contains("LENOVO ThinkPad T14 Gen 2i", bareText);
+            Assert.Contains("RustDesk processes:", bareText);
+            Assert.DoesNotContain("stage=", bareText);
+            var session = new RemoteSession { Stage = "public", Id = "123456789", Server = "public", Started = DateTime.Now, Active = true };
+            string path = MainForm.SaveDiagnostics(s, ConnDoctor.Run("", null), session, new List<string> { "12:00:00 support stopped" }), text = File.ReadAllText(path);
+            File.Delete(path);
+            foreach (string part in new[] { "SPP: [", "לא הוגדר שרת", "stage=public id=123456789", "active=True registered=False", "12:00:00 support stopped", "=== RustDesk log" })
+                Assert.Contains(part, text);
         }
     }
 }

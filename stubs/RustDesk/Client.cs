@@ -5,7 +5,9 @@
  * (or the public server, RUSTDESK_PUBLIC_SERVER, default 127.0.0.2 on this machine), registers
  * the id there over UDP or TCP port 21116 and writes the log lines of the real client:
  * "Generated id", "start rendezvous mediator", "request_pk received from", "rendezvous mediator
- * error"; it ends when its config is replaced or removed. "--rendezvous ADDRESS [KEY]" runs the rendezvous server stand-in (Rendezvous.cs).
+ * error"; it ends when its config is replaced or removed. "--install" stands for the client's own
+ * installer: it is accepted and exits, writing nothing to the machine. "--rendezvous ADDRESS [KEY]"
+ * runs the rendezvous server stand-in (Rendezvous.cs).
  */
 using System;
 using System.IO;
@@ -29,8 +31,9 @@ namespace Stubs
             string mode = args.Length > 0 ? args[0] : "";
             if (mode == "--rendezvous") return Rendezvous.Run(args.Length > 1 ? args[1] : "127.0.0.1", args.Length > 2 ? args[2] : "");
             if (mode == "--get-id") { Console.WriteLine(Id()); return 0; }
+            if (mode == "--install") { Console.WriteLine(App + ": installer started (stand-in, nothing is installed)"); return 0; }
             if (App.StartsWith("AnyDesk", StringComparison.OrdinalIgnoreCase) || mode == "--server") { Server(); return 0; }
-            Console.Error.WriteLine("usage: " + App + " --server | --get-id | --rendezvous ADDRESS [KEY]");
+            Console.Error.WriteLine("usage: " + App + " --server | --get-id | --install | --rendezvous ADDRESS [KEY]");
             return 2;
         }
 
