@@ -383,9 +383,10 @@ namespace BraroTo
             var d = new Dictionary<int, ManagementObject>();
             try
             {
-                var s = new ManagementObjectSearcher(new ManagementScope(@"\\.\root\Microsoft\Windows\Storage"),
-                    new ObjectQuery("SELECT * FROM MSFT_PhysicalDisk"));
-                foreach (ManagementObject mo in s.Get())
+                using (var s = new ManagementObjectSearcher(new ManagementScope(@"\\.\root\Microsoft\Windows\Storage"),
+                    new ObjectQuery("SELECT * FROM MSFT_PhysicalDisk")))
+                using (ManagementObjectCollection c = s.Get())
+                foreach (ManagementObject mo in c)
                 {
                     int n;
                     if (int.TryParse(Convert.ToString(mo["DeviceId"]), out n) && !d.ContainsKey(n)) d[n] = mo;

@@ -106,7 +106,7 @@ namespace BraroTo
             if (!double.IsNaN(b.TempC))
                 r.Add(KV("טמפרטורה", b.TempC.ToString("0", Inv) + "°C"));
             string ch = Chemistry(b.Chemistry);
-            if (ch.Length > 0) r.Add(KV("", ch));
+            if (ch.Length > 0) r.Add(KV("כימיה", ch));
             if (b.Manufacturer.Length > 0) r.Add(KV("יצרן", b.Manufacturer));
             if (b.ManufactureDate.Length > 0) r.Add(KV("תאריך ייצור", b.ManufactureDate));
             if (b.Serial.Length > 0) r.Add(KV("מספר סידורי", b.Serial));

@@ -336,10 +336,10 @@ namespace BraroTo
         }
 
         /// <summary>
-        /// Returns empty until StartInstalled has set the EXE path. Stdout is read asynchronously
-        /// before the wait, so a full pipe can't block the child. A child that is still running
-        /// after 10 seconds is killed, and output not complete within a further 2 seconds counts as
-        /// none. The first trimmed line of 6 to 12 digits is the ID.
+        /// Returns empty until StartInstalled has set the EXE path. Stdout and stderr are read
+        /// asynchronously before the wait, so a full pipe can't block the child. A child that is
+        /// still running after 10 seconds is killed, and output not complete within a further 2
+        /// seconds counts as none. The first trimmed line of 6 to 12 digits is the ID.
         /// </summary>
         public static string InstalledId(Action<string> log)
         {
@@ -352,6 +352,7 @@ namespace BraroTo
                 using (Process p = Process.Start(psi))
                 {
                     Task<string> outTask = p.StandardOutput.ReadToEndAsync();
+                    p.StandardError.ReadToEndAsync();
                     if (!p.WaitForExit(10000)) try { p.Kill(); } catch { }
                     string outText = outTask.Wait(2000) ? outTask.Result : "";
                     foreach (string l in outText.Split('\n'))

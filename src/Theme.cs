@@ -67,7 +67,7 @@ namespace BraroTo
                 // The bytes are copied out because the using closes the resource stream, while an
                 // Image keeps reading its source stream.
                 using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.png"))
-                    if (s != null) { MemoryStream ms = new MemoryStream(); s.CopyTo(ms); Logo = Image.FromStream(ms); }
+                    if (s != null) { MemoryStream ms = new MemoryStream(); s.CopyTo(ms); ms.Position = 0; Logo = Image.FromStream(ms); }
             }
             catch { }
 
