@@ -3,14 +3,7 @@
  * used.
  */
 using System;
-using System.Drawing.Printing;
-using System.IO.Compression;
-using System.Management;
-using System.Net.NetworkInformation;
 using System.Reflection;
-using System.Security.Principal;
-using System.ServiceProcess;
-using System.Windows.Forms;
 
 namespace BraroTo
 {

@@ -9,8 +9,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Linq;
-using System.Management;
 
 namespace BraroTo
 {

@@ -4,10 +4,6 @@
  * Error.
  */
 using System;
-using System.Management;
-using System.Security.Principal;
-using System.ServiceProcess;
-using Microsoft.Win32;
 
 namespace BraroTo
 {

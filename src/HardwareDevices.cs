@@ -4,8 +4,6 @@
  */
 using System.Collections.Generic;
 using System.Linq;
-using System.Management;
-using Microsoft.Win32;
 
 namespace BraroTo
 {

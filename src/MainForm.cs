@@ -327,7 +327,7 @@ namespace BraroTo
         {
             if (host.Trim().Length == 0) return "יש להזין כתובת שרת.";
             if (key.Trim().Length == 0) return "יש להזין את מפתח השרת.";
-            if (client.Length > 0 && !System.IO.File.Exists(client)) return "קובץ הלקוח לא נמצא: " + client;
+            if (client.Length > 0 && !File.Exists(client)) return "קובץ הלקוח לא נמצא: " + client;
             try { return "נוצר: " + RemoteSupport.WriteConfigured(System.Reflection.Assembly.GetExecutingAssembly().Location, host, key, client, app, null); }
             catch (Exception ex) { return ex.Message; }
         }

@@ -3,8 +3,6 @@
  * driver details, and a level that starts at Good with its notes.
  */
 using System.Collections.Generic;
-using System.Management;
-using System.Windows.Forms;
 
 namespace BraroTo
 {

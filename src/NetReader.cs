@@ -213,7 +213,7 @@ namespace BraroTo
             // returns the raw text, or an empty string for null.
             string hex = Regex.Replace(raw ?? "", "[^0-9A-Fa-f]", "").ToUpperInvariant();
             if (hex.Length != 12) return raw ?? "";
-            return string.Join("-", System.Linq.Enumerable.Range(0, 6).Select(i => hex.Substring(i * 2, 2)));
+            return string.Join("-", Enumerable.Range(0, 6).Select(i => hex.Substring(i * 2, 2)));
         }
         private static string DateText(string s)
         {
@@ -251,35 +251,35 @@ namespace BraroTo
         {
             // The adapter name is checked first. The alternation tries 6E before 6, so "WiFi 6e"
             // returns "Wi-Fi 6E" rather than "Wi-Fi 6".
-            var m = System.Text.RegularExpressions.Regex.Match(name, @"Wi-?Fi\s*(7|6E|6|5)",
-                                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            var m = Regex.Match(name, @"Wi-?Fi\s*(7|6E|6|5)",
+                                RegexOptions.IgnoreCase);
             if (m.Success) return "Wi-Fi " + m.Groups[1].Value.ToUpperInvariant();
 
             // The netsh text is searched from the newest radio type down, so a driver listing both
             // 802.11ax and 802.11n reports Wi-Fi 6. An 802.11ax driver becomes 6E when the text
             // mentions 6 GHz or the name matches one of the listed 6E models.
             string n = (netsh ?? "").ToLowerInvariant();
-            bool six = System.Text.RegularExpressions.Regex.IsMatch(n, @"\b6\s*ghz");
+            bool six = Regex.IsMatch(n, @"\b6\s*ghz");
             if (n.Contains("802.11be")) return "Wi-Fi 7";
             if (n.Contains("802.11ax"))
-                return (six || System.Text.RegularExpressions.Regex.IsMatch(name, @"AX21[01]|AX411|6E",
-                                System.Text.RegularExpressions.RegexOptions.IgnoreCase)) ? "Wi-Fi 6E" : "Wi-Fi 6";
+                return (six || Regex.IsMatch(name, @"AX21[01]|AX411|6E",
+                                RegexOptions.IgnoreCase)) ? "Wi-Fi 6E" : "Wi-Fi 6";
             if (n.Contains("802.11ac")) return "Wi-Fi 5";
             if (n.Contains("802.11n"))  return "Wi-Fi 4";
 
             // ניחוש לפי דגם הכרטיס שבשם
-            if (System.Text.RegularExpressions.Regex.IsMatch(name, @"\bBE\d{3}", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+            if (Regex.IsMatch(name, @"\bBE\d{3}", RegexOptions.IgnoreCase))
                 return "Wi-Fi 7";
             // Without usable netsh data, model patterns in the name are tried from newest to
             // oldest. "\d{4}AC" catches forms like "1234AC", and if nothing matches an empty
             // string is returned.
-            if (System.Text.RegularExpressions.Regex.IsMatch(name, @"AX21[01]|AX411", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+            if (Regex.IsMatch(name, @"AX21[01]|AX411", RegexOptions.IgnoreCase))
                 return "Wi-Fi 6E";
-            if (System.Text.RegularExpressions.Regex.IsMatch(name, @"\bAX\d{3}|802\.11ax|Wi-Fi 6",
-                                System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+            if (Regex.IsMatch(name, @"\bAX\d{3}|802\.11ax|Wi-Fi 6",
+                                RegexOptions.IgnoreCase))
                 return "Wi-Fi 6";
-            if (System.Text.RegularExpressions.Regex.IsMatch(name, @"\bAC\b|Wireless-AC|802\.11ac|\d{4}AC",
-                                System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+            if (Regex.IsMatch(name, @"\bAC\b|Wireless-AC|802\.11ac|\d{4}AC",
+                                RegexOptions.IgnoreCase))
                 return "Wi-Fi 5";
             return "";
         }

@@ -424,7 +424,7 @@ namespace BraroTo
             // running. Kill failures are ignored.
             foreach (Process p in Ours().ToList())
                 try { p.Kill(); p.WaitForExit(3000); } catch { }
-            System.Threading.Thread.Sleep(500);
+            Thread.Sleep(500);
             // Only the RustDesk options support needs.
             StringBuilder extra = new StringBuilder("[options]\n");
             // Single quotes are removed from the key because every value is written inside a TOML
@@ -1013,7 +1013,7 @@ namespace BraroTo
         {
             try
             {
-                using (System.Net.Sockets.TcpClient tc = new System.Net.Sockets.TcpClient())
+                using (TcpClient tc = new TcpClient())
                 {
                     IAsyncResult ar = tc.BeginConnect(host, port, null, null);
                     if (!ar.AsyncWaitHandle.WaitOne(3000)) return false;

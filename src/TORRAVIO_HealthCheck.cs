@@ -10,18 +10,13 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Diagnostics;
-using System.Drawing.Drawing2D;
-using System.Drawing.Printing;
 using System.IO;
 using System.Linq;
 using System.Management;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Microsoft.Win32;
-using System.Windows.Forms;
 
 namespace BraroTo
 {
