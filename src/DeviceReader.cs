@@ -79,7 +79,7 @@ namespace BraroTo
         /// <summary>
         /// Code 22 is kept out of the warning path, so a machine whose only issues are disabled
         /// devices still rates Good and gets an Unknown-level note. Example: codes 28, 28, 10 and
-        /// 22 give missingIds 2, a missing-driver note for two devices, a fault note for one and a
+        /// 22 give missingDrivers 2, a missing-driver note for two devices, a fault note for one and a
         /// separate note for one disabled device.
         /// </summary>
         private static void Evaluate(DeviceData d)
@@ -88,19 +88,19 @@ namespace BraroTo
             // 28, 18 ו-39 נספרים כחסר דרייבר.
             var actionable = d.Problems.Where(i => i.Code != 22).ToList();
             var disabled = d.Problems.Where(i => i.Code == 22).ToList();
-            int missingIds = actionable.Count(i => i.Code == 28 || i.Code == 18 || i.Code == 39);
+            int missingDrivers = actionable.Count(i => i.Code == 28 || i.Code == 18 || i.Code == 39);
 
             if (actionable.Count > 0)
             {
                 d.Level = Level.Warn;
-                if (missingIds > 0)
-                    d.Notes.Add(new Note(Level.Warn, missingIds == 1 ? "להתקן אחד חסר דרייבר."
-                                                                      : $"ל-{missingIds} התקנים חסרים דרייברים."));
-                // missingIds is a subset count of actionable, so this difference is never
+                if (missingDrivers > 0)
+                    d.Notes.Add(new Note(Level.Warn, missingDrivers == 1 ? "להתקן אחד חסר דרייבר."
+                                                                      : $"ל-{missingDrivers} התקנים חסרים דרייברים."));
+                // missingDrivers is a subset count of actionable, so this difference is never
                 // negative. With three actionable items that all lack drivers, no fault note is
                 // added.
-                if (actionable.Count > missingIds)
-                    d.Notes.Add(new Note(Level.Warn, $"{actionable.Count - missingIds} התקנים מדווחים על תקלה."));
+                if (actionable.Count > missingDrivers)
+                    d.Notes.Add(new Note(Level.Warn, $"{actionable.Count - missingDrivers} התקנים מדווחים על תקלה."));
             }
             else d.Level = Level.Good;
 

@@ -112,17 +112,18 @@ namespace BraroTo
             d.Firmware = revision;
             d.Serial = serial.Trim().TrimEnd('.');
 
-            bool sawTrim = false;
-            byte[] trimQ = new byte[12];
-            // Queries property 7; a reply of at least 9 bytes whose byte 8 is zero marks the disk
-            // as an SSD, and this result takes precedence over the guess below.
-            Native.W32(trimQ, 0, 7);
-            byte[] trimD = new byte[12];
-            if (Native.Ioctl(h, Native.IOCTL_STORAGE_QUERY_PROPERTY, trimQ, trimD, out outBytes) && outBytes >= 9)
-            { sawTrim = true; d.IsSsd = trimD[8] == 0; }
+            bool sawSeekPenalty = false;
+            byte[] seekQuery = new byte[12];
+            // Queries property 7, the seek-penalty descriptor; a reply of at least 9 bytes whose
+            // byte 8 is zero marks the disk as an SSD, and this result takes precedence over the
+            // guess below.
+            Native.W32(seekQuery, 0, 7);
+            byte[] seekReply = new byte[12];
+            if (Native.Ioctl(h, Native.IOCTL_STORAGE_QUERY_PROPERTY, seekQuery, seekReply, out outBytes) && outBytes >= 9)
+            { sawSeekPenalty = true; d.IsSsd = seekReply[8] == 0; }
             // Used only when that query fails: NVMe, MMC and UFS buses count as solid state, as
             // does a model containing SSD or NVME in any case.
-            if (!sawTrim)
+            if (!sawSeekPenalty)
                 d.IsSsd = bus == BusNvme || bus == BusMmc || bus == BusUfs ||
                           d.Model.ToUpperInvariant().Contains("SSD") || d.Model.ToUpperInvariant().Contains("NVME");
 
@@ -159,13 +160,13 @@ namespace BraroTo
         /// </summary>
         static string CleanModel(string vendor, string product)
         {
-            string product2 = product.Trim();
-            string first = vendor.Trim();
-            string v = first.ToUpperInvariant();
+            string prod = product.Trim();
+            string vend = vendor.Trim();
+            string vendUpper = vend.ToUpperInvariant();
             string s;
-            if (first.Length == 0 || v == "ATA" || v == "NVME" || v == "SCSI" ||
-                product2.StartsWith(first, StringComparison.OrdinalIgnoreCase)) s = product2;
-            else s = first + " " + product2;
+            if (vend.Length == 0 || vendUpper == "ATA" || vendUpper == "NVME" || vendUpper == "SCSI" ||
+                prod.StartsWith(vend, StringComparison.OrdinalIgnoreCase)) s = prod;
+            else s = vend + " " + prod;
             return System.Text.RegularExpressions.Regex.Replace(s, @"\s+", " ").Trim();
         }
 

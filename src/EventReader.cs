@@ -533,11 +533,11 @@ namespace BraroTo
                 if (e.Id == 41)
                 {
                     // a non-zero power button timestamp means the button was held down
-                    ulong bug;
+                    ulong powerButton;
                     // Parsed as an unsigned decimal. A failed parse leaves 0, which reads as no
                     // button press, and 6008 events get no reason at all.
-                    ulong.TryParse(e.Prop(6), out bug);
-                    reason = bug != 0 ? "לחיצה ארוכה על כפתור ההפעלה" : "המחשב כבה בלי סגירה מסודרת (חשמל, סוללה או תקיעה)";
+                    ulong.TryParse(e.Prop(6), out powerButton);
+                    reason = powerButton != 0 ? "לחיצה ארוכה על כפתור ההפעלה" : "המחשב כבה בלי סגירה מסודרת (חשמל, סוללה או תקיעה)";
                 }
                 // Events within 20 minutes of each other become one crash. The first one seen,
                 // which is the newest, keeps its time, and a later 41 fills an empty reason.
@@ -588,7 +588,7 @@ namespace BraroTo
                     // Strips a trailing parenthesized part, then keeps the file name, e.g.
                     // "C:\Windows\system32\winlogon.exe (HOST)" gives "winlogon.exe".
                     string who  = FileName(Regex.Replace(req.Prop(0), @"\s*\(.*\)\s*$", ""));
-                    string using_ = req.Prop(6);
+                    string user = req.Prop(6);
                     if (what.Contains("restart") || what.Contains("הפעלה מחדש") || what.Contains("אתחול")) { d.LastShutdownKind = "הפעלה מחדש"; }
                     else if (what.Contains("power off") || what.Contains("shutdown") || what.Contains("כיבוי")) { d.LastShutdownKind = "כיבוי תקין"; }
                     // the name on this line is the process that ASKED: Windows Update
@@ -601,8 +601,8 @@ namespace BraroTo
                         whoLow.Contains("wuauclt") || whoLow.Contains("tiworker")) { d.LastShutdownBy = "עדכון Windows"; }
                     else if (whoLow.Contains("winlogon") || whoLow.Contains("explorer") || whoLow.Contains("startmenuexperiencehost") ||
                              whoLow.Contains("runtimebroker") || whoLow.Contains("shellexperiencehost") || whoLow.Contains("logonui"))
-                    { d.LastShutdownBy = "המשתמש" + (using_.Length > 0 ? " (" + FileName(using_) + ")" : ""); }
-                    else if (whoLow.Contains("shutdown.exe")) { d.LastShutdownBy = "פקודת shutdown" + (using_.Length > 0 ? " (" + FileName(using_) + ")" : ""); }
+                    { d.LastShutdownBy = "המשתמש" + (user.Length > 0 ? " (" + FileName(user) + ")" : ""); }
+                    else if (whoLow.Contains("shutdown.exe")) { d.LastShutdownBy = "פקודת shutdown" + (user.Length > 0 ? " (" + FileName(user) + ")" : ""); }
                     else { d.LastShutdownBy = who; }
                 }
             }
@@ -621,9 +621,9 @@ namespace BraroTo
             // matched findings, and unmatched error events grouped by
             // log, provider and event id
             var hit = new Dictionary<string, List<RawEvent>>();
-            // hit holds events per rule key, and olds holds unmatched error events keyed by
-            // log|provider|id.
-            var olds = new Dictionary<string, List<RawEvent>>();
+            // hit holds events per rule key, and unmatched holds the error events no rule claimed,
+            // keyed by log|provider|id.
+            var unmatched = new Dictionary<string, List<RawEvent>>();
             foreach (RawEvent e in ev)
             {
                 if (e.Time < window) { continue; }
@@ -646,7 +646,7 @@ namespace BraroTo
                         // group with count 3.
                         string key = e.Log + "|" + e.Provider + "|" + e.Id.ToString();
                         List<RawEvent> list;
-                        if (!olds.TryGetValue(key, out list)) { olds[key] = list = new List<RawEvent>(); }
+                        if (!unmatched.TryGetValue(key, out list)) { unmatched[key] = list = new List<RawEvent>(); }
                         list.Add(e);
                     }
                     continue;
@@ -680,7 +680,7 @@ namespace BraroTo
 
             // anything error-shaped that no rule claimed: name it by
             // publisher + event id so a customer or tech can look it up
-            foreach (KeyValuePair<string, List<RawEvent>> kv in olds.OrderByDescending(x => x.Value.Count)
+            foreach (KeyValuePair<string, List<RawEvent>> kv in unmatched.OrderByDescending(x => x.Value.Count)
                                                                     .ThenByDescending(x => x.Value.Max(v => v.Time)).Take(10))
             {
                 // Only ten groups are reported: higher counts first, then the group with the newer

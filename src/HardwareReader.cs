@@ -66,14 +66,14 @@ namespace BraroTo
             // the counts instead.
             try { Topology(c); } catch { }
             string raw = "";
-            int files = 0, cores = 0, threads = 0;
+            int processors = 0, cores = 0, threads = 0;
             try
             {
                 foreach (ManagementObject o in Hw.Wmi("SELECT Name, MaxClockSpeed, SocketDesignation, NumberOfCores, NumberOfLogicalProcessors FROM Win32_Processor"))
                 {
                     // Counts Win32_Processor instances; cores and threads are summed across them
                     // while name, clock and socket come from the first instance that has them.
-                    files++;
+                    processors++;
                     if (raw.Length == 0) { raw = Hw.Str(o["Name"]); }
                     // A missing clock gives -1, failing the positive test and triggering the
                     // registry fallback below.
@@ -104,7 +104,7 @@ namespace BraroTo
             // than cores.
             if (c.Cores <= 0 && cores > 0) { c.Cores = cores; c.Threads = threads; c.PSmt = threads > cores; }
             // More than one WMI processor instance overrides any package count Topology set.
-            if (files > 1) { c.Count = files; }
+            if (processors > 1) { c.Count = processors; }
 
             string gen;
             c.Name = CleanName(raw, out gen);
@@ -131,7 +131,7 @@ namespace BraroTo
             List<int> effClass = new List<int>();
             List<int> effThreads = new List<int>();
             long l2 = 0, l3 = 0;
-            int dies = 0;
+            int packages = 0;
 
             int pos = 0;
             // Records vary in length; each starts with a 32-bit type and size, and the walk
@@ -156,15 +156,15 @@ namespace BraroTo
                 {
                     // In cache records byte 8 is the level and offset 12 the size in bytes; all
                     // records of a level are summed, so eight 1 MB L2 caches give 8 MB.
-                    int rel = buf[pos + 8];
-                    long cs = Native.U32(buf, pos + 12);
-                    if (rel == 2) { l2 += cs; }
-                    else if (rel == 3) { l3 += cs; }
+                    int level = buf[pos + 8];
+                    long cacheSize = Native.U32(buf, pos + 12);
+                    if (level == 2) { l2 += cacheSize; }
+                    else if (level == 3) { l3 += cacheSize; }
                 }
                 else if (type == 3)
                 {
                     // Type 3 records are processor packages.
-                    dies++;
+                    packages++;
                 }
                 pos += size;
             }
@@ -189,7 +189,7 @@ namespace BraroTo
             }
             if (l2 > 0) { c.L2 = l2; }
             if (l3 > 0) { c.L3 = l3; }
-            if (dies > 1) { c.Count = dies; }
+            if (packages > 1) { c.Count = packages; }
         }
 
         /// <summary>

@@ -477,7 +477,7 @@ namespace BraroTo
 
         public static string SecurityVerdict(SecurityData d, out Level lv)
         {
-            AvProduct main = SecurityReader.Main(d);
+            AvProduct main = SecurityReader.MainProduct(d);
             if (main == null)
             {
                 lv = (d.Products.Count == 0 && !d.DefenderKnown) ? Level.Unknown : Level.Bad;

@@ -294,7 +294,7 @@ namespace BraroTo
         }
 
         /// <summary>The product that protects the machine: an active third-party product, else an active Defender.</summary>
-        public static AvProduct Main(SecurityData d)
+        public static AvProduct MainProduct(SecurityData d)
         {
             AvProduct p = d.Products.FirstOrDefault(x => !x.IsDefender && x.State == 1) ?? d.Products.FirstOrDefault(x => x.IsDefender && x.State == 1);
             if (p == null && d.DefenderKnown && d.DefenderEnabled && d.DefenderRealTime && !d.DefenderPassive)
@@ -330,7 +330,7 @@ namespace BraroTo
         internal static void Evaluate(SecurityData d, DateTime now)
         {
             d.Notes.Clear();
-            AvProduct main = Main(d);
+            AvProduct main = MainProduct(d);
             if (main == null)
             {
                 if (d.Products.Count > 0 || d.DefenderKnown) d.Notes.Add(new Note(Level.Bad, "אין אנטי-וירוס פעיל במחשב."));

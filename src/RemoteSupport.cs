@@ -73,8 +73,8 @@ namespace BraroTo
         /// its own name uses its own folder.
         /// </summary>
         private static string ConfigDir { get { return Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Config.AppName), "config"); } }
-        private static string Cfg1 { get { return Path.Combine(ConfigDir, Config.AppName + ".toml"); } }     // written by RustDesk on startup
-        private static string Cfg2 { get { return Path.Combine(ConfigDir, Config.AppName + "2.toml"); } }    // options file
+        private static string MainFile { get { return Path.Combine(ConfigDir, Config.AppName + ".toml"); } }     // written by RustDesk on startup
+        private static string OptionsFile { get { return Path.Combine(ConfigDir, Config.AppName + "2.toml"); } }    // options file
 
         /// <summary>
         /// Reads at most the last 4096 bytes and finds the last newline followed by the tag. The
@@ -257,7 +257,7 @@ namespace BraroTo
             // Blocks for up to about 3 seconds while it waits for RustDesk to rewrite the plain
             // password.
             s.PasswordAccepted = PasswordWasTaken(s.Password);
-            log("RustDesk password " + (s.PasswordAccepted ? "taken (encrypted by RustDesk)" : "still plain or missing in " + Cfg1));
+            log("RustDesk password " + (s.PasswordAccepted ? "taken (encrypted by RustDesk)" : "still plain or missing in " + MainFile));
             // RunStage resets Started only after a 3-second wait that follows the launch. The
             // 5-second look-back lets the search include log lines written during that wait.
             s.Id = ReadId(log, s.Started.AddSeconds(-5));
@@ -426,21 +426,21 @@ namespace BraroTo
                 try { p.Kill(); p.WaitForExit(3000); } catch { }
             Thread.Sleep(500);
             // Only the RustDesk options support needs.
-            StringBuilder extra = new StringBuilder("[options]\n");
+            StringBuilder options = new StringBuilder("[options]\n");
             // Single quotes are removed from the key because every value is written inside a TOML
             // single-quoted string, and such a string has no escape for a quote.
             if (s.Private)
-                extra.Append("custom-rendezvous-server = '" + c.Host + "'\n"
+                options.Append("custom-rendezvous-server = '" + c.Host + "'\n"
                     + "relay-server = '" + c.Host + "'\n"
                     + "key = '" + c.Key.Replace("'", "") + "'\n");
             // The TCP-only stage is the same as public apart from this disable-udp option.
-            if (stage == "public-tcp") extra.Append("disable-udp = 'Y'\n");
+            if (stage == "public-tcp") options.Append("disable-udp = 'Y'\n");
             // Do not allow a remote control to appear with only the short support password.
-            extra.Append("verification-method = 'use-both-passwords'\n");
+            options.Append("verification-method = 'use-both-passwords'\n");
             Directory.CreateDirectory(ConfigDir);
             // Writes the options file; SetPlainPassword then replaces the main file with a single
             // password line.
-            File.WriteAllText(Cfg2, extra.ToString());
+            File.WriteAllText(OptionsFile, options.ToString());
             SetPlainPassword(s.Password);
             Launch("--server", true); // hidden: the customer works in TORRAVIO Support
             // Gives RustDesk time to start and read the password before the caller checks whether
@@ -477,8 +477,8 @@ namespace BraroTo
             // start onward.
             try
             {
-                if (File.Exists(Cfg1) &&
-                    Regex.IsMatch(File.ReadAllText(Cfg1), "^\\s*key_confirmed\\s*=\\s*true", RegexOptions.Multiline)) return true;
+                if (File.Exists(MainFile) &&
+                    Regex.IsMatch(File.ReadAllText(MainFile), "^\\s*key_confirmed\\s*=\\s*true", RegexOptions.Multiline)) return true;
             }
             catch { }
             return LogLineSince(s.Started.AddSeconds(-5), "request_pk received from");
@@ -499,7 +499,7 @@ namespace BraroTo
         /// </summary>
         private static void SetPlainPassword(string pwd)
         {
-            File.WriteAllText(Cfg1, "password = '" + pwd + "'\n");
+            File.WriteAllText(MainFile, "password = '" + pwd + "'\n");
         }
 
         // RustDesk rewrites a plain fixed password in encrypted form once it has started.
@@ -512,7 +512,7 @@ namespace BraroTo
             {
                 for (int i = 0; i < 6; i++)
                 {
-                    Match m = Regex.Match(File.ReadAllText(Cfg1), "^\\s*password\\s*=\\s*'([^']*)'", RegexOptions.Multiline);
+                    Match m = Regex.Match(File.ReadAllText(MainFile), "^\\s*password\\s*=\\s*'([^']*)'", RegexOptions.Multiline);
                     if (m.Success && m.Groups[1].Value != pwd && m.Groups[1].Value.Length > 0) return true;
                     Thread.Sleep(500);
                 }
@@ -588,9 +588,9 @@ namespace BraroTo
             if (id.Length > 0) return id;
             try
             {
-                if (File.Exists(Cfg1))
+                if (File.Exists(MainFile))
                 {
-                    Match m = Regex.Match(File.ReadAllText(Cfg1), "^\\s*id\\s*=\\s*'(\\d{8,12})'", RegexOptions.Multiline);
+                    Match m = Regex.Match(File.ReadAllText(MainFile), "^\\s*id\\s*=\\s*'(\\d{8,12})'", RegexOptions.Multiline);
                     if (m.Success) return m.Groups[1].Value;
                 }
             }

@@ -49,7 +49,7 @@ namespace BraroTo.Tests
             Assert.Equal(Tone.Warn, s.Office.Tone);
             Assert.Equal("פעיל", s.BitLocker.Value);
             Assert.Equal(28, s.Devices.Problems.Single().Code);
-            Assert.Equal("Sample Antivirus Plus", SecurityReader.Main(s.Security).Name);
+            Assert.Equal("Sample Antivirus Plus", SecurityReader.MainProduct(s.Security).Name);
             Assert.Equal(Tone.Off, s.Warranty.Tone);
             var wifi = s.Nets.First(n => n.Kind == "Wi-Fi");
             Assert.Equal("Wi-Fi 6", wifi.Standard);

@@ -49,11 +49,11 @@ namespace BraroTo.Tests
             d.Products.Add(new AvProduct { Name = "Windows Defender", IsDefender = true, State = 1, UpToDate = 1 });
             d.Products.Add(new AvProduct { Name = "Other AV", State = 3 });
             SecurityReader.Evaluate(d, DateTime.Now);
-            Assert.Equal("Windows Defender", SecurityReader.Main(d).Name);
+            Assert.Equal("Windows Defender", SecurityReader.MainProduct(d).Name);
             Assert.Contains(d.Notes, n => n.Text.Contains("Other AV"));
             d.Products[0].State = 0;
             SecurityReader.Evaluate(d, DateTime.Now);
-            Assert.Null(SecurityReader.Main(d));
+            Assert.Null(SecurityReader.MainProduct(d));
             Assert.Equal(Level.Bad, d.Notes.Single().Level);
         }
 

@@ -23,8 +23,8 @@ namespace Stubs
     {
         static string App = Path.GetFileNameWithoutExtension(typeof(Client).Assembly.Location);
         static string Root { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), App); } }
-        static string Cfg1 { get { return Path.Combine(Root, "config", App + ".toml"); } }
-        static string Cfg2 { get { return Path.Combine(Root, "config", App + "2.toml"); } }
+        static string MainFile { get { return Path.Combine(Root, "config", App + ".toml"); } }
+        static string OptionsFile { get { return Path.Combine(Root, "config", App + "2.toml"); } }
 
         static int Main(string[] args)
         {
@@ -64,11 +64,11 @@ namespace Stubs
             Log("Generated id " + id);
             if (App.StartsWith("AnyDesk", StringComparison.OrdinalIgnoreCase)) { Thread.Sleep(Timeout.Infinite); return; }
             // The plain password is replaced by a stored form, as the real client does once it has read it.
-            string cfg = File.Exists(Cfg1) ? File.ReadAllText(Cfg1) : "";
+            string cfg = File.Exists(MainFile) ? File.ReadAllText(MainFile) : "";
             string plain = Option(cfg, "password"), written = "";
             if (plain.Length > 0)
-                File.WriteAllText(Cfg1, written = "password = '00" + Convert.ToBase64String(Encoding.UTF8.GetBytes(plain)) + "'\nid = '" + id + "'\n");
-            string opts = File.Exists(Cfg2) ? File.ReadAllText(Cfg2) : "";
+                File.WriteAllText(MainFile, written = "password = '00" + Convert.ToBase64String(Encoding.UTF8.GetBytes(plain)) + "'\nid = '" + id + "'\n");
+            string opts = File.Exists(OptionsFile) ? File.ReadAllText(OptionsFile) : "";
             string host = Option(opts, "custom-rendezvous-server"), key = Option(opts, "key");
             if (host.Length == 0) host = Environment.GetEnvironmentVariable("RUSTDESK_PUBLIC_SERVER") ?? "127.0.0.2";
             bool tcp = Option(opts, "disable-udp") == "Y";
@@ -76,7 +76,7 @@ namespace Stubs
             bool confirmed = false;
             // Mono names every managed process after the runtime, so the program can't find this
             // one by name to stop it; the stand-in ends itself once its config was replaced or removed.
-            while (written.Length == 0 || (File.Exists(Cfg1) && File.ReadAllText(Cfg1).StartsWith(written)))
+            while (written.Length == 0 || (File.Exists(MainFile) && File.ReadAllText(MainFile).StartsWith(written)))
             {
                 string reply;
                 try { reply = tcp ? ByTcp(host, "REG " + id + " " + key) : ByUdp(host, "REG " + id + " " + key); }
@@ -86,7 +86,7 @@ namespace Stubs
                     if (!confirmed)
                     {
                         Log("request_pk received from " + host + ":21116");
-                        if (key.Length > 0 && File.Exists(Cfg1)) File.AppendAllText(Cfg1, "key_confirmed = true\n");
+                        if (key.Length > 0 && File.Exists(MainFile)) File.AppendAllText(MainFile, "key_confirmed = true\n");
                         confirmed = true;
                     }
                     Thread.Sleep(10000);
