@@ -113,7 +113,7 @@ namespace BraroTo
                     }
                     // Bytes divided by elapsed seconds, with a 0.01 s floor against division by
                     // zero: 1,073,741,824 bytes in 2.5 s gives about 429.5 MB/s.
-                    b.WriteMBps = (double)written / 1e6 / Math.Max(0.01, sw.Elapsed.TotalSeconds);
+                    b.WriteMBps = written / 1e6 / Math.Max(0.01, sw.Elapsed.TotalSeconds);
                     // TestBytes records how much was actually written; written also bounds both
                     // read phases below.
                     b.TestBytes = written;
@@ -137,7 +137,7 @@ namespace BraroTo
                     }
                     // Reads run a fixed 3 seconds whatever the file size, so on fast drives the
                     // file is read through more than once.
-                    b.ReadMBps = (double)readTot / 1e6 / Math.Max(0.01, sw.Elapsed.TotalSeconds);
+                    b.ReadMBps = readTot / 1e6 / Math.Max(0.01, sw.Elapsed.TotalSeconds);
                     if (b.Cancelled) return;
 
                     // ---- random 4K read (queue depth 1 - basic, not CDM value)
@@ -163,7 +163,7 @@ namespace BraroTo
                     }
                     // 30,000 reads in 1.5 s give 20,000 IOPS and 81.92 MB/s.
                     b.Iops = ops / Math.Max(0.01, sw.Elapsed.TotalSeconds);
-                    b.Rand4kMBps = ops * (double)Small / 1e6 / Math.Max(0.01, sw.Elapsed.TotalSeconds);
+                    b.Rand4kMBps = ops * Small / 1e6 / Math.Max(0.01, sw.Elapsed.TotalSeconds);
                 }
             }
             catch (Exception ex)

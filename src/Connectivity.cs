@@ -48,7 +48,7 @@ namespace BraroTo
         /// <summary>
         /// The ID port carries both the TCP and UDP checks; the relay port gets only a TCP connect.
         /// </summary>
-        const int IdPort = 21116, RelayPort = 21117;
+        internal const int IdPort = 21116, RelayPort = 21117;
 
         /// <summary>
         /// Timeouts in milliseconds.

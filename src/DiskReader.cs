@@ -24,9 +24,9 @@ namespace BraroTo
         /// Bus type codes as read from offset 28 of the storage device descriptor, following the
         /// Windows STORAGE_BUS_TYPE numbering; 0 is handled below as an unreported bus.
         /// </summary>
-        const int BusScsi = 1, BusAta = 3, BusUsb = 7, BusRaid = 8, BusSas = 10, BusSata = 11,
-                  BusSd = 12, BusMmc = 13, BusVirtual = 14, BusFileVirtual = 15, BusSpaces = 16,
-                  BusNvme = 17, BusUfs = 19;
+        internal const int BusScsi = 1, BusAta = 3, BusUsb = 7, BusRaid = 8, BusSas = 10, BusSata = 11,
+                           BusSd = 12, BusMmc = 13, BusVirtual = 14, BusFileVirtual = 15, BusSpaces = 16,
+                           BusNvme = 17, BusUfs = 19;
 
         /// <summary>
         /// Returns disks in drive-number order; a drive that is missing, unreadable, filtered out
@@ -216,8 +216,8 @@ namespace BraroTo
                 d.LifeRemaining = Math.Max(0, 100 - Math.Min(100, d.PercentUsed));
                 // These counters are in units of 1000 sectors of 512 bytes, so a raw 2,000,000
                 // means 1.024e12 bytes.
-                d.BytesRead = Native.U64(outb, p + 32) * 512d * (double)1000;
-                d.BytesWritten = Native.U64(outb, p + 48) * 512d * (double)1000;
+                d.BytesRead = Native.U64(outb, p + 32) * 512d * 1000;
+                d.BytesWritten = Native.U64(outb, p + 48) * 512d * 1000;
                 d.PowerCycles = (long)cycles;
                 d.PowerOnHours = (long)hours;
                 d.UnsafeShutdowns = (long)Native.U64(outb, p + 144);

@@ -145,7 +145,7 @@ namespace BraroTo
                 // pointer-sized affinity mask, hence the 8- or 4-byte read.
                 if (type == 0)
                 {
-                    effClass.Add((int)buf[pos + 9]);
+                    effClass.Add(buf[pos + 9]);
                     ulong mask = IntPtr.Size == 8 ? Native.U64(buf, pos + 32) : Native.U32(buf, pos + 32);
                     int bits = 0;
                     // Counts set bits to get the core's logical processors; mask 0b11 gives 2.

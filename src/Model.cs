@@ -84,7 +84,7 @@ namespace BraroTo
         public List<int> FailingAttrs = new List<int>();
         /// <summary>MSFT_PhysicalDisk HealthStatus 0 healthy, 1 warning, 2 unhealthy; -1 unread.</summary>
         public int WmiHealth = -1, WmiMediaType = -1;
-        public bool IsNvme { get { return BusType == 17 || Source == "NVMe"; } }
+        public bool IsNvme { get { return BusType == DiskReader.BusNvme || Source == "NVMe"; } }
         public Level Level = Level.Unknown;
         public List<Note> Notes = new List<Note>();
     }

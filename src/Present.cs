@@ -126,20 +126,20 @@ namespace BraroTo
 
         public static string BusName(int bus)
         {
-            if (bus == 17) return "NVMe";
-            if (bus == 3 || bus == 11) return "SATA";
-            if (bus == 8) return "RAID";
-            if (bus == 1) return "SCSI";
-            if (bus == 10) return "SAS";
-            if (bus == 13) return "eMMC";
-            if (bus == 19) return "UFS";
+            if (bus == DiskReader.BusNvme) return "NVMe";
+            if (bus == DiskReader.BusAta || bus == DiskReader.BusSata) return "SATA";
+            if (bus == DiskReader.BusRaid) return "RAID";
+            if (bus == DiskReader.BusScsi) return "SCSI";
+            if (bus == DiskReader.BusSas) return "SAS";
+            if (bus == DiskReader.BusMmc) return "eMMC";
+            if (bus == DiskReader.BusUfs) return "UFS";
             return "";
         }
 
         public static string Kind(DiskData d)
         {
-            if (d.BusType == 13) return "eMMC";
-            if (d.BusType == 19) return "UFS";
+            if (d.BusType == DiskReader.BusMmc) return "eMMC";
+            if (d.BusType == DiskReader.BusUfs) return "UFS";
             if (d.IsNvme) return "NVMe SSD";
             string b = BusName(d.BusType);
             return ((b.Length > 0 ? b + " " : "") + (d.IsSsd ? "SSD" : "HDD")).Trim();

@@ -97,7 +97,7 @@ namespace BraroTo
                     fs.Seek(-tail, SeekOrigin.End);
                     byte[] tb = new byte[tail];
                     fs.Read(tb, 0, tail);
-                    int at = LastIndex(tb, Encoding.ASCII.GetBytes("\nBSDRD2|"));
+                    int at = LastIndex(tb, Encoding.ASCII.GetBytes("\n" + Marker));
                     if (at < 0) return c;
 
                     // Skips the newline and the seven-character tag to land on the host field.
@@ -158,7 +158,7 @@ namespace BraroTo
                 fs.Seek(-tail, SeekOrigin.End);
                 byte[] tb = new byte[tail];
                 fs.Read(tb, 0, tail);
-                int at = LastIndex(tb, Encoding.ASCII.GetBytes("\nBSDRD2|"));
+                int at = LastIndex(tb, Encoding.ASCII.GetBytes("\n" + Marker));
                 if (at >= 0) baseLen = inner.Branded ? inner.ClientOffset : fs.Length - tail + at;
             }
             // The default output goes next to this EXE and is named with the app version.
@@ -191,7 +191,7 @@ namespace BraroTo
                     }
                 // Fields are joined with '|', the separator ReadConfig splits on. The leading
                 // newline is what LastIndex searches for.
-                byte[] trailer = Encoding.UTF8.GetBytes("\nBSDRD2|" + host.Trim() + "|" + key.Trim() + "|" + appName + "|" + clientLen + "|END\n");
+                byte[] trailer = Encoding.UTF8.GetBytes("\n" + Marker + host.Trim() + "|" + key.Trim() + "|" + appName + "|" + clientLen + "|END\n");
                 dst.Write(trailer, 0, trailer.Length);
             }
             return output;
@@ -233,8 +233,8 @@ namespace BraroTo
                 // The ID port 21116 and then the relay port 21117 must each accept a TCP
                 // connection within 3 seconds. The relay port is only probed when the ID port
                 // answers.
-                bool idSrv = Reachable(c.Host, 21116);
-                bool relaySrv = idSrv && Reachable(c.Host, 21117);
+                bool idSrv = Reachable(c.Host, ConnDoctor.IdPort);
+                bool relaySrv = idSrv && Reachable(c.Host, ConnDoctor.RelayPort);
                 log("RustDesk server " + c.Host + ": id=" + idSrv + " relay=" + relaySrv);
                 s.TorravioReachable = idSrv && relaySrv;
             }
