@@ -16,7 +16,7 @@ namespace BraroTo
 
     internal class DeviceData
     {
-        public System.Collections.Generic.IEnumerable<DeviceItem> Problems { get { return Items.Where(i => i.Code != 0); } }
+        public IEnumerable<DeviceItem> Problems { get { return Items.Where(i => i.Code != 0); } }
         public List<DeviceItem> Items = new List<DeviceItem>();
         public Level Level;
         public List<Note> Notes = new List<Note>();

@@ -20,7 +20,6 @@ using Microsoft.Win32;
 
 namespace BraroTo
 {
-    // ================================================================= מודל
     internal static class LicenseReader
     {
         /// <summary>
